@@ -219,7 +219,7 @@ namespace BelmeZa
 
             InitFileWriter();
 
-            ProfileManager.InstanceQuick.Register(DATA_FILE_NAME, BundleLoadAsync, 100, BundleSave, BundleReset);
+            ProfileManager.InstanceQuick.Register(DATA_FILE_NAME, BundleLoadAsync, 100, BundleSave, BundleReset, SERIALIZE_VERSION);
         }
 
         protected void OnDestroy()
