@@ -776,10 +776,6 @@ namespace BelmeZa
                 string addressUrl = m_CurrentSettings.m_AssetsBundleRoot.Substring(0, m_CurrentSettings.m_AssetsBundleRoot.LastIndexOf("/", StringComparison.Ordinal));
                 addressUrl = addressUrl.Substring(0, addressUrl.LastIndexOf("/", StringComparison.Ordinal));
                 addressUrl = addressUrl + "/" + "V" + bundleInfo.Value.m_Version + "/" + bundleInfo.Value.m_Path;
-                if (bundleInfo.Value.m_LinkedToStreamedScene)
-                {
-                    addressUrl = addressUrl.Replace(".assetbundle", ".unity3d");
-                }
 
                 ParallelDownload parallelDownload = new ParallelDownload();
 
@@ -1220,7 +1216,7 @@ namespace BelmeZa
         {
             foreach(KeyValuePair<string, BundleInfos> bundleInfo in aUpdateContent.m_BundlesInfoToUpdate)
             {
-                if (m_BundlesInfo[bundleInfo.Key].Valid == false)
+                if (!m_BundlesInfo.ContainsKey(bundleInfo.Key) || m_BundlesInfo[bundleInfo.Key].Valid == false)
                 {
                     UpdateResourcesInfos(bundleInfo.Key, bundleInfo.Value);
 
