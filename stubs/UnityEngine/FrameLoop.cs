@@ -110,17 +110,17 @@ namespace UnityEngine
         }
 
         /// <summary>
-        /// Runs frames until the routine is done, for at most aMaxSeconds. Returns whether it is done.
+        /// Runs frames until the routine is done (null is done), for at most aMaxSeconds. Returns whether it is done.
         /// </summary>
         public static bool RunUntilDone(Coroutine aRoutine, float aMaxSeconds = 60)
         {
             float end = Time.realtimeSinceStartup + aMaxSeconds;
-            while (!aRoutine.m_Done && Time.realtimeSinceStartup < end)
+            while (aRoutine != null && !aRoutine.m_Done && Time.realtimeSinceStartup < end)
             {
                 RunFrame();
                 Thread.Sleep(1);
             }
-            return aRoutine.m_Done;
+            return aRoutine == null || aRoutine.m_Done;
         }
 
         internal static Coroutine Start(MonoBehaviour aOwner, IEnumerator aRoutine)
