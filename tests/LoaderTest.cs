@@ -70,6 +70,77 @@ namespace ResourcesLoaderTests
         {
             Assert.True(FrameLoop.RunUntilDone(aRoutine, 20), "the routine did not end");
         }
+
+        protected string SavedAssets
+        {
+            get { return m_Persistent + "/SavedAssets"; }
+        }
+
+        /// <summary>
+        /// An RData of this test (its own GUID), of a type the engine has.
+        /// </summary>
+        protected RData Asset(string aName)
+        {
+            return new RData { GUID = aName + "-" + m_Server.GetHashCode(), name = aName, TypeName = "UnityEngine.Object", AssetBundleName = aName, ResourcesName = aName };
+        }
+
+        /// <summary>
+        /// Serves a bundle at &lt;server&gt;/V&lt;version&gt;/&lt;path&gt; listing aContent, and its streamed scene listing aScene when given.
+        /// </summary>
+        protected BundleInfos Bundle(string aPath, int aVersion, string aContent, string aScene, params RData[] aData)
+        {
+            string file = m_Server + "/V" + aVersion + "/" + aPath;
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            byte[] main = Encoding.UTF8.GetBytes(aContent);
+            byte[] scene = Encoding.UTF8.GetBytes(aScene ?? string.Empty);
+            File.WriteAllBytes(file, main);
+            if (aScene != null)
+            {
+                File.WriteAllBytes(file.Replace(".assetbundle", ".unity3d"), scene);
+            }
+            return new BundleInfos(aPath, aVersion, main.Length, MD5Hash.GetHash(main), aScene != null, aScene == null ? 0 : scene.Length,
+                aScene == null ? string.Empty : MD5Hash.GetHash(scene), aData.Select(aRData => new BundleData(aRData)).ToList());
+        }
+
+        /// <summary>
+        /// Serves the index of those bundles and gives the settings that point at it.
+        /// </summary>
+        protected AssetBundleSettings Index(int aVersion, List<string> aRemoved, params BundleInfos[] aBundles)
+        {
+            AssetBundleData index = new AssetBundleData { m_BundleVersion = aVersion, m_RemovedBundles = aRemoved ?? new List<string>() };
+            index.m_AssetBundleInfos.AddRange(aBundles);
+            Directory.CreateDirectory(m_Server + "/Index");
+            using (BinaryWriter writer = new BinaryWriter(File.Create(m_Server + "/Index/AssetsBundle-WindowsStandalone.bytes")))
+            {
+                OptzSerializerClass<AssetBundleData>.Write(writer, index);
+            }
+            return new AssetBundleSettings { m_AssetsBundleRoot = "file://" + m_Server + "/Index/" };
+        }
+
+        /// <summary>
+        /// Version 1: "hero" (the asset Hero) and "forest" (the asset Trees, and the streamed scene Forest).
+        /// </summary>
+        protected AssetBundleSettings HeroAndForest()
+        {
+            return Index(1, null, Bundle("characters/hero-1.assetbundle", 1, "Hero\n", null, Asset("Hero")),
+                Bundle("levels/forest-1.assetbundle", 1, "Trees\n", "Forest\n", Asset("Trees"), Asset("Forest")));
+        }
+
+        /// <summary>
+        /// A game's first run: start, read the config, check, update all.
+        /// </summary>
+        protected void StartAndUpdate(AssetBundleSettings aSettings)
+        {
+            Start().LoadConfig();
+            Run(m_Loader.CheckForUpdates(aSettings));
+            Run(m_Loader.UpdateAllBundle());
+        }
+
+        protected string Load(RData aData)
+        {
+            Run(aData.Load());
+            return aData.target == null ? null : aData.target.name;
+        }
     }
 
     public class StartTests : LoaderTest
