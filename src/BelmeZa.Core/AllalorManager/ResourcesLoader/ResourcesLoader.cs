@@ -756,7 +756,7 @@ namespace BelmeZa
 
             foreach (KeyValuePair<string, BundleInfos> bundleInfo in aAssetbundleUpdate.m_BundlesInfoToUpdate)
             {
-                if (string.IsNullOrEmpty(bundleInfo.Value.m_MD5) || (m_BundlesInfo.ContainsKey(bundleInfo.Key) && m_BundlesInfo[bundleInfo.Key].Valid))
+                if (string.IsNullOrEmpty(bundleInfo.Value.m_MD5) || (m_BundlesInfo.ContainsKey(bundleInfo.Key) && m_BundlesInfo[bundleInfo.Key].Valid && m_BundlesInfo[bundleInfo.Key].m_MD5 == bundleInfo.Value.m_MD5))
                 {
                     if (!bundleInfo.Value.m_LinkedToStreamedScene)
                     {
@@ -873,7 +873,7 @@ namespace BelmeZa
                         else
                         {
                             File.WriteAllBytes(pd.m_FullPath, pd.m_WWWRequest.downloadHandler.data);
-                            pd.m_AssetbundleUpdate.m_DownloadProgress += pd.m_BundleInfos.m_Size;
+                            pd.m_AssetbundleUpdate.m_DownloadProgress += pd.m_FullPath.EndsWith(".unity3d") ? pd.m_BundleInfos.m_StreamedSceneSize : pd.m_BundleInfos.m_Size;
                         }
                         pd.m_WWWRequest.Dispose();
                     }
@@ -951,6 +951,8 @@ namespace BelmeZa
         {
             foreach (var toRemove in aResourcesInfosToUpdate)
             {
+                if (m_BundlesInfo.ContainsKey(toRemove))
+                    RemoveBundleFromDisk(m_BundlesInfo[toRemove].m_Path);
                 m_BundlesInfo.Remove(toRemove);
 
                 if (m_ResourcesInfos.ContainsValue(toRemove))
@@ -967,7 +969,6 @@ namespace BelmeZa
                     {
                         m_ResourcesInfos.Remove(valueToRemove);
                     }
-                    RemoveBundleFromDisk(toRemove);
                 }
             }
         }
@@ -1023,7 +1024,7 @@ namespace BelmeZa
         {
             List<RData> __LookUp;
 
-            if (!m_ExistingResourcesLookup.TryGetValue(aBundleKey, out __LookUp))
+            if (m_ExistingResourcesLookup == null || !m_ExistingResourcesLookup.TryGetValue(aBundleKey, out __LookUp))
             {
                 __LookUp = new List<RData>();
             }
@@ -1216,7 +1217,7 @@ namespace BelmeZa
         {
             foreach(KeyValuePair<string, BundleInfos> bundleInfo in aUpdateContent.m_BundlesInfoToUpdate)
             {
-                if (!m_BundlesInfo.ContainsKey(bundleInfo.Key) || m_BundlesInfo[bundleInfo.Key].Valid == false)
+                if (!m_BundlesInfo.ContainsKey(bundleInfo.Key) || m_BundlesInfo[bundleInfo.Key].Valid == false || m_BundlesInfo[bundleInfo.Key].m_MD5 != bundleInfo.Value.m_MD5)
                 {
                     UpdateResourcesInfos(bundleInfo.Key, bundleInfo.Value);
 
