@@ -23,6 +23,10 @@ namespace ResourcesLoaderTests
         protected readonly StringWriter m_Log = new StringWriter();
         protected readonly List<ResourcesLoader.AssetBundleError> m_Errors = new List<ResourcesLoader.AssetBundleError>();
         protected ResourcesLoader m_Loader;
+        protected int m_MinimumAppVersion;
+        protected int m_ChecksDone;
+        protected int m_UpdatesBegun;
+        protected int m_UpdatesEnded;
 
         protected LoaderTest()
         {
@@ -35,6 +39,24 @@ namespace ResourcesLoaderTests
             Application.platform = RuntimePlatform.LinuxPlayer;
             Console.SetOut(m_Log);
             ResourcesLoader.OnAssetBundleError += OnError;
+            ResourcesLoader.OnCheckForUpdatesDone += OnChecked;
+            ResourcesLoader.OnBundleUpdateBegin += OnUpdateBegun;
+            ResourcesLoader.OnBundleUpdateEnd += OnUpdateEnded;
+        }
+
+        void OnChecked()
+        {
+            m_ChecksDone++;
+        }
+
+        void OnUpdateBegun()
+        {
+            m_UpdatesBegun++;
+        }
+
+        void OnUpdateEnded()
+        {
+            m_UpdatesEnded++;
         }
 
         void OnError(ResourcesLoader.AssetBundleError aError, string aFile, string aMessage)
@@ -45,6 +67,9 @@ namespace ResourcesLoaderTests
         public void Dispose()
         {
             ResourcesLoader.OnAssetBundleError -= OnError;
+            ResourcesLoader.OnCheckForUpdatesDone -= OnChecked;
+            ResourcesLoader.OnBundleUpdateBegin -= OnUpdateBegun;
+            ResourcesLoader.OnBundleUpdateEnd -= OnUpdateEnded;
             Stop();
         }
 
@@ -107,7 +132,7 @@ namespace ResourcesLoaderTests
         /// </summary>
         protected AssetBundleSettings Index(int aVersion, List<string> aRemoved, params BundleInfos[] aBundles)
         {
-            AssetBundleData index = new AssetBundleData { m_BundleVersion = aVersion, m_RemovedBundles = aRemoved ?? new List<string>() };
+            AssetBundleData index = new AssetBundleData { m_BundleVersion = aVersion, m_RemovedBundles = aRemoved ?? new List<string>(), m_MinimumAppVersion = m_MinimumAppVersion };
             index.m_AssetBundleInfos.AddRange(aBundles);
             Directory.CreateDirectory(m_Server + "/Index");
             using (BinaryWriter writer = new BinaryWriter(File.Create(m_Server + "/Index/AssetsBundle-WindowsStandalone.bytes")))
