@@ -168,7 +168,7 @@ namespace BelmeZa
 
                 foreach (BundleInfos bundle in aBundleList)
                 {
-                    TotalDownload += bundle.m_LinkedToStreamedScene ? bundle.m_StreamedSceneSize : bundle.m_Size;
+                    TotalDownload += bundle.m_Size + (bundle.m_LinkedToStreamedScene ? bundle.m_StreamedSceneSize : 0);
                 }
 
                 CurrentProgress = 0;
