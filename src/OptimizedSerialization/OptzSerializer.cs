@@ -23,6 +23,13 @@ namespace OptimizedSerialization
             aValue = (T)value;
         }
 
+        internal static T Read(BinaryReader aInput)
+        {
+            T value;
+            Read(aInput, out value);
+            return value;
+        }
+
         public static void Write(BinaryWriter aOutput, T aValue)
         {
             object value = aValue;
@@ -48,7 +55,7 @@ namespace OptimizedSerialization
     {
         public static void Read(BinaryReader aInput, out TList aList)
         {
-            aList = OptzCollection.Read<TList, T>(aInput, aReader => { T value; OptzSerializer<T>.Read(aReader, out value); return value; });
+            aList = OptzCollection.Read<TList, T>(aInput, OptzSerializer<T>.Read);
         }
 
         public static void Write(BinaryWriter aOutput, TList aList)
@@ -66,6 +73,13 @@ namespace OptimizedSerialization
         {
             int version = aInput.ReadInt32();
             aValue = version < 0 ? default(T) : (T)new T().ReadBinary(aInput, version);
+        }
+
+        internal static T Read(BinaryReader aInput)
+        {
+            T value;
+            Read(aInput, out value);
+            return value;
         }
 
         public static void Write(BinaryWriter aOutput, T aValue)
@@ -87,7 +101,7 @@ namespace OptimizedSerialization
     {
         public static void Read(BinaryReader aInput, out TList aList)
         {
-            aList = OptzCollection.Read<TList, T>(aInput, aReader => { T value; OptzSerializerClass<T>.Read(aReader, out value); return value; });
+            aList = OptzCollection.Read<TList, T>(aInput, OptzSerializerClass<T>.Read);
         }
 
         public static void Write(BinaryWriter aOutput, TList aList)
@@ -103,23 +117,12 @@ namespace OptimizedSerialization
     {
         public static void Read(BinaryReader aInput, out TDict aDictionary)
         {
-            aDictionary = OptzCollection.Read<TDict, KeyValuePair<TKey, TValue>>(aInput, aReader =>
-            {
-                TKey key;
-                TValue value;
-                OptzSerializer<TKey>.Read(aReader, out key);
-                OptzSerializerClass<TValue>.Read(aReader, out value);
-                return new KeyValuePair<TKey, TValue>(key, value);
-            });
+            aDictionary = OptzCollection.ReadPairs<TDict, TKey, TValue>(aInput, OptzSerializer<TKey>.Read, OptzSerializerClass<TValue>.Read);
         }
 
         public static void Write(BinaryWriter aOutput, TDict aDictionary)
         {
-            OptzCollection.Write(aOutput, aDictionary, (aWriter, aPair) =>
-            {
-                OptzSerializer<TKey>.Write(aWriter, aPair.Key);
-                OptzSerializerClass<TValue>.Write(aWriter, aPair.Value);
-            });
+            OptzCollection.WritePairs(aOutput, aDictionary, OptzSerializer<TKey>.Write, OptzSerializerClass<TValue>.Write);
         }
     }
 
@@ -130,23 +133,12 @@ namespace OptimizedSerialization
     {
         public static void Read(BinaryReader aInput, out TDict aDictionary)
         {
-            aDictionary = OptzCollection.Read<TDict, KeyValuePair<TKey, TValue>>(aInput, aReader =>
-            {
-                TKey key;
-                TValue value;
-                OptzSerializerClass<TKey>.Read(aReader, out key);
-                OptzSerializer<TValue>.Read(aReader, out value);
-                return new KeyValuePair<TKey, TValue>(key, value);
-            });
+            aDictionary = OptzCollection.ReadPairs<TDict, TKey, TValue>(aInput, OptzSerializerClass<TKey>.Read, OptzSerializer<TValue>.Read);
         }
 
         public static void Write(BinaryWriter aOutput, TDict aDictionary)
         {
-            OptzCollection.Write(aOutput, aDictionary, (aWriter, aPair) =>
-            {
-                OptzSerializerClass<TKey>.Write(aWriter, aPair.Key);
-                OptzSerializer<TValue>.Write(aWriter, aPair.Value);
-            });
+            OptzCollection.WritePairs(aOutput, aDictionary, OptzSerializerClass<TKey>.Write, OptzSerializer<TValue>.Write);
         }
     }
 
@@ -166,6 +158,20 @@ namespace OptimizedSerialization
                 collection.Add(aReadItem(aInput));
             }
             return collection;
+        }
+
+        internal static TDict ReadPairs<TDict, TKey, TValue>(BinaryReader aInput, Func<BinaryReader, TKey> aReadKey, Func<BinaryReader, TValue> aReadValue) where TDict : IDictionary<TKey, TValue>, new()
+        {
+            return Read<TDict, KeyValuePair<TKey, TValue>>(aInput, aReader => new KeyValuePair<TKey, TValue>(aReadKey(aReader), aReadValue(aReader)));
+        }
+
+        internal static void WritePairs<TKey, TValue>(BinaryWriter aOutput, IDictionary<TKey, TValue> aDictionary, Action<BinaryWriter, TKey> aWriteKey, Action<BinaryWriter, TValue> aWriteValue)
+        {
+            Write(aOutput, aDictionary, (aWriter, aPair) =>
+            {
+                aWriteKey(aWriter, aPair.Key);
+                aWriteValue(aWriter, aPair.Value);
+            });
         }
 
         internal static void Write<TItem>(BinaryWriter aOutput, ICollection<TItem> aCollection, Action<BinaryWriter, TItem> aWriteItem)
