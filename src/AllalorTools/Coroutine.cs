@@ -45,7 +45,10 @@ namespace AllalorTools
             return aOwner.StartCoroutine(Flatten(aRoutine));
         }
 
-        static IEnumerator Flatten(IEnumerator aRoutine)
+        /// <summary>
+        /// The routine with the routines it yields run in place.
+        /// </summary>
+        internal static IEnumerator Flatten(IEnumerator aRoutine)
         {
             Stack<IEnumerator> stack = new Stack<IEnumerator>();
             stack.Push(aRoutine);

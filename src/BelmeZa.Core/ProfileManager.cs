@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using AllalorTools;
 using UnityEngine;
 
 namespace BelmeZa
@@ -70,7 +71,11 @@ namespace BelmeZa
         /// </summary>
         public void LoadDataFromFile(string aName)
         {
-            RunToEnd(LoadDataFromFileAsync(aName));
+            IEnumerator load = CoroutineExtensions.Flatten(LoadDataFromFileAsync(aName));
+            while (load.MoveNext())
+            {
+                // runs the load to its end at once
+            }
         }
 
         public IEnumerator LoadDataFromFileAsync(string aName)
@@ -90,17 +95,6 @@ namespace BelmeZa
         string GetFilePath(string aName)
         {
             return Persistent + "/" + aName + "_Qu.svg";
-        }
-
-        static void RunToEnd(IEnumerator aRoutine)
-        {
-            while (aRoutine.MoveNext())
-            {
-                if (aRoutine.Current is IEnumerator)
-                {
-                    RunToEnd((IEnumerator)aRoutine.Current);
-                }
-            }
         }
     }
 }
