@@ -59,12 +59,10 @@ namespace ResourcesLoaderTests
         public void OnAWebPlayerBundlesBecomeAvailableAndNoFileIsWritten()
         {
             Application.platform = RuntimePlatform.WindowsWebPlayer;
-            BundleInfos hero = Bundle("characters/hero-1.assetbundle", 1, "Hero\n", null, Asset("Hero"));
-            BundleInfos forest = Bundle("levels/forest-1.assetbundle", 1, "Trees\n", "Forest\n", Asset("Trees"));
             Start().LoadConfig();
-            Run(m_Loader.CheckForUpdates(Index(1, null, hero, forest)));
+            Run(m_Loader.CheckForUpdates(HeroAndForest()));
 
-            Run(m_Loader.DownloadBundles(new List<BundleInfos> { hero, forest }));
+            Run(m_Loader.DownloadBundles(m_Bundles));
 
             Assert.True(m_Loader.IsBundleAvailable("characters/hero", "levels/forest"));
             Assert.False(Directory.Exists(SavedAssets));

@@ -25,7 +25,7 @@ namespace ResourcesLoaderTests
             Assert.Null(Load(Asset("Hero")));
             Assert.Contains("is not yet available", m_Log.ToString());
 
-            Run(m_Loader.UpdateRData(Index(2, new List<string> { "levels/forest" }, Bundle("characters/hero-1.assetbundle", 1, "Hero\n", null, Asset("Hero")))));
+            Run(m_Loader.UpdateRData(Index(2, new List<string> { "levels/forest" }, m_Bundles[0])));
             Assert.True(IsAvailable("Trees"));
 
             Stop();
@@ -51,15 +51,10 @@ namespace ResourcesLoaderTests
             Assert.Equal("Trees", Load(Asset("Trees")));
         }
 
-        List<BundleInfos> m_Bundles;
-
         void CheckHeroAndForest()
         {
-            BundleInfos hero = Bundle("characters/hero-1.assetbundle", 1, "Hero\n", null, Asset("Hero"));
-            BundleInfos forest = Bundle("levels/forest-1.assetbundle", 1, "Trees\n", "Forest\n", Asset("Trees"), Asset("Forest"));
-            m_Bundles = new List<BundleInfos> { hero, forest };
             Start().LoadConfig();
-            Run(m_Loader.CheckForUpdates(Index(1, null, hero, forest)));
+            Run(m_Loader.CheckForUpdates(HeroAndForest()));
         }
 
         [Theory]

@@ -24,6 +24,7 @@ namespace ResourcesLoaderTests
         protected readonly List<ResourcesLoader.AssetBundleError> m_Errors = new List<ResourcesLoader.AssetBundleError>();
         protected ResourcesLoader m_Loader;
         protected int m_MinimumAppVersion;
+        protected List<BundleInfos> m_Bundles;
         protected int m_ChecksDone;
         protected int m_UpdatesBegun;
         protected int m_UpdatesEnded;
@@ -143,12 +144,13 @@ namespace ResourcesLoaderTests
         }
 
         /// <summary>
-        /// Version 1: "hero" (the asset Hero) and "forest" (the asset Trees, and the streamed scene Forest).
+        /// Version 1: "hero" (the asset Hero) and "forest" (the asset Trees, and the streamed scene Forest), kept in m_Bundles.
         /// </summary>
         protected AssetBundleSettings HeroAndForest()
         {
-            return Index(1, null, Bundle("characters/hero-1.assetbundle", 1, "Hero\n", null, Asset("Hero")),
-                Bundle("levels/forest-1.assetbundle", 1, "Trees\n", "Forest\n", Asset("Trees"), Asset("Forest")));
+            m_Bundles = new List<BundleInfos> { Bundle("characters/hero-1.assetbundle", 1, "Hero\n", null, Asset("Hero")),
+                Bundle("levels/forest-1.assetbundle", 1, "Trees\n", "Forest\n", Asset("Trees"), Asset("Forest")) };
+            return Index(1, null, m_Bundles.ToArray());
         }
 
         /// <summary>

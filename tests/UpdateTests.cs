@@ -104,7 +104,7 @@ namespace ResourcesLoaderTests
         public void ANewIndexUpdatesOnlyTheChangedBundlesAndRemovesTheRemovedOnes()
         {
             StartAndUpdate(HeroAndForest());
-            BundleInfos forest = Bundle("levels/forest-1.assetbundle", 1, "Trees\n", "Forest\n", Asset("Trees"), Asset("Forest"));
+            BundleInfos forest = m_Bundles[1];
             AssetBundleSettings settings = Index(2, null, Bundle("characters/hero-2.assetbundle", 2, "Hero\nCape\n", null, Asset("Hero")), forest);
 
             Check(settings);
