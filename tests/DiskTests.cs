@@ -32,6 +32,9 @@ namespace ResourcesLoaderTests
             Assert.Equal("Forest\n", File.ReadAllText(SavedAssets + "/levels_forest-1.unity3d"));
             Assert.Empty(CheckFileIntegrity());
 
+            Index(2, null, m_Bundles[0], m_Bundles[1], Bundle("characters/villain-1.assetbundle", 1, "Villain\n", null, Asset("Villain")));
+            Assert.Empty(CheckFileIntegrity());
+
             File.Delete(m_Server + "/Index/AssetsBundle-WindowsStandalone.bytes");
             CheckFileIntegrity();
             Assert.Equal(new List<ResourcesLoader.AssetBundleError> { ResourcesLoader.AssetBundleError.CheckIntegrityFailed }, m_Errors);

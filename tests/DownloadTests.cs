@@ -79,11 +79,18 @@ namespace ResourcesLoaderTests
             }
         }
 
-        [Fact]
-        public void DownloadBundlesWithABundleMissingOnTheServerFinalizesNone()
+        [Theory]
+        [InlineData("levels/forest-1.unity3d", null)]
+        [InlineData("levels/forest-1.unity3d", "Desert\n")]
+        [InlineData("characters/hero-1.assetbundle", "Villain\n")]
+        public void DownloadBundlesWithABundleMissingOrChangedOnTheServerFinalizesNone(string aFile, string aServed)
         {
             CheckHeroAndForest();
-            File.Delete(m_Server + "/V1/levels/forest-1.unity3d");
+            File.Delete(m_Server + "/V1/" + aFile);
+            if (aServed != null)
+            {
+                File.WriteAllText(m_Server + "/V1/" + aFile, aServed);
+            }
 
             Run(m_Loader.DownloadBundles(m_Bundles));
 

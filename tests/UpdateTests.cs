@@ -32,6 +32,9 @@ namespace ResourcesLoaderTests
             Check(new AssetBundleSettings { m_AssetsBundleRoot = root });
             Assert.Equal(18, m_Loader.UpdateSize);
             Assert.Equal(3, m_ChecksDone);
+
+            Run(m_Loader.UpdateRData((AssetBundleSettings)null));
+            Assert.Equal(4, m_ChecksDone);
         }
 
         [Theory]
@@ -75,16 +78,63 @@ namespace ResourcesLoaderTests
             Assert.Equal(5, m_ChecksDone);
         }
 
-        [Fact]
-        public void ABundleMissingOnTheServerFailsAndStaysUnavailable()
+        [Theory]
+        [InlineData("levels/forest-1.unity3d", null)]
+        [InlineData("levels/forest-1.unity3d", "Desert\n")]
+        [InlineData("characters/hero-1.assetbundle", "Villain\n")]
+        public void ABundleMissingOrChangedOnTheServerFailsAndStaysUnavailable(string aFile, string aServed)
         {
             AssetBundleSettings settings = HeroAndForest();
-            File.Delete(m_Server + "/V1/levels/forest-1.unity3d");
+            File.Delete(m_Server + "/V1/" + aFile);
+            if (aServed != null)
+            {
+                File.WriteAllText(m_Server + "/V1/" + aFile, aServed);
+            }
 
             StartAndUpdate(settings);
 
             Assert.Contains(ResourcesLoader.AssetBundleError.DownloadFailed, m_Errors);
+            Assert.False(m_Loader.IsBundleAvailable("characters/hero"));
             Assert.False(m_Loader.IsBundleAvailable("levels/forest"));
+        }
+
+        [Fact]
+        public void AnUpdateQueuedAfterAFailedDownloadLeavesTheFailure()
+        {
+            AssetBundleSettings settings = HeroAndForest();
+            File.Delete(m_Server + "/V1/levels/forest-1.unity3d");
+            Start().LoadConfig();
+            Check(settings);
+
+            Coroutine first = m_Loader.UpdateAllBundle();
+            while (m_Errors.Count == 0)
+            {
+                FrameLoop.RunFrame();
+            }
+            Run(m_Loader.UpdateAllBundle());
+
+            Run(first);
+            Assert.False(m_Loader.IsBundleAvailable("levels/forest"));
+        }
+
+        [Fact]
+        public void AStreamedSceneDoesNotLiftTheParallelDownloadLimit()
+        {
+            AssetBundleSettings settings = Index(1, null, Bundle("levels/forest-1.assetbundle", 1, "Trees\n", "Forest\n", Asset("Trees")),
+                Bundle("characters/hero-1.assetbundle", 1, "Hero\n", null, Asset("Hero")), Bundle("characters/villain-1.assetbundle", 1, "Villain\n", null, Asset("Villain")));
+
+            StartAndUpdate(settings);
+
+            int ongoing = 0;
+            int most = 0;
+            foreach (string line in m_Log.ToString().Split('\n'))
+            {
+                ongoing += line.Contains("Starting download of file") ? 1 : line.Contains("m_WWWRequest.isDone") ? -1 : 0;
+                most = System.Math.Max(most, ongoing);
+            }
+            // The streamed scene starts with its bundle, the next bundle then waits for both.
+            Assert.Equal(2, most);
+            Assert.True(m_Loader.IsBundleAvailable("levels/forest", "characters/hero", "characters/villain"));
         }
 
         [Fact]

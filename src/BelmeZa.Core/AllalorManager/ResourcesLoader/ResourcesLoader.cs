@@ -624,6 +624,11 @@ namespace BelmeZa
         /// </summary>
         public Coroutine UpdateRData()
         {
+            if (m_CurrentSettings == null)
+            {
+                m_CurrentSettings = m_DefaultSettings.target as AssetBundleSettings;
+            }
+
             return StartCoroutine(CheckForUpdates_Internal(true));
         }
 
@@ -727,12 +732,12 @@ namespace BelmeZa
 
         IEnumerator UpdateAllBundle_Internal(int aHash, AssetbundleUpdateContent aAssetbundleUpdate)
         {
-            m_UpdateFailed = false;
-
             while (m_CurentDownloadCoroutine != null || m_PendingRoutines.Count <= 0 || m_PendingRoutines.Peek().m_RoutineId != aHash)
             {
                 yield return null;
             }
+
+            m_UpdateFailed = false;
 
             var iCoroutineExtWork = m_PendingRoutines.Dequeue();
             m_CurentDownloadCoroutine = iCoroutineExtWork.m_Routine;
@@ -785,7 +790,7 @@ namespace BelmeZa
                 parallelDownload.m_AssetbundleUpdate = aAssetbundleUpdate;
                 m_ParallelDownloads.Add(parallelDownload);
 
-                while (!m_UpdateFailed && m_ParallelDownloads.Count == m_ParallelDownloadNb)
+                while (!m_UpdateFailed && m_ParallelDownloads.Count >= m_ParallelDownloadNb)
                 {
                     m_Logger.LogFormat(LogType.Log, "ResourcesLoader::UpdateAllBundle_Internal {0} Parallel Download(s) Ungoing.", m_ParallelDownloadNb);
                     yield return null;
@@ -864,9 +869,10 @@ namespace BelmeZa
                         m_Logger.Log("ResourcesLoader::m_WWWRequest.isDone : " + pd.m_WWWRequest.url + ", error = " + pd.m_WWWRequest.error);
                         m_ParallelDownloads.RemoveAt(i);
 
-                        if (pd.m_WWWRequest.isError)
+                        string md5 = pd.m_FullPath.EndsWith(".unity3d") ? pd.m_BundleInfos.m_SceneMD5 : pd.m_BundleInfos.m_MD5;
+                        if (pd.m_WWWRequest.isError || (!string.IsNullOrEmpty(md5) && MD5Hash.GetHash(pd.m_WWWRequest.downloadHandler.data) != md5))
                         {
-                            error = pd.m_WWWRequest.error;
+                            error = pd.m_WWWRequest.isError ? pd.m_WWWRequest.error : "The download's MD5 is not " + md5;
                             address = pd.m_WWWRequest.url;
                             m_UpdateFailed = true;
                         }
@@ -1507,7 +1513,7 @@ namespace BelmeZa
                         {
                             if (!Application.isWebPlayer)
                             {
-                                if (m_BundlesInfo[key].m_Version == bundleInfo.m_Version && !string.IsNullOrEmpty(bundleInfo.m_MD5))
+                                if (m_BundlesInfo.ContainsKey(key) && m_BundlesInfo[key].m_Version == bundleInfo.m_Version && !string.IsNullOrEmpty(bundleInfo.m_MD5))
                                 {
                                     string __Path = m_DirectoryOutput + "/" + bundleInfo.m_Path.Replace("/", "_");
                                     if (!MD5Hash.CompareHashToFile(bundleInfo.m_MD5, __Path))
@@ -1597,6 +1603,11 @@ namespace BelmeZa
                             LogAssetBundleError(AssetBundleError.DownloadFailed, download.url, download.error);
                             failed = true;
                         }
+                        else if (!Application.isWebPlayer && MD5Hash.GetHash(download.bytes) != bundle.m_MD5)
+                        {
+                            LogAssetBundleError(AssetBundleError.DownloadFailed, download.url, "The download's MD5 is not " + bundle.m_MD5);
+                            failed = true;
+                        }
                         else
                         {
                             try
@@ -1669,6 +1680,11 @@ namespace BelmeZa
                         if (!string.IsNullOrEmpty(download.error) || !download.isDone)
                         {
                             LogAssetBundleError(AssetBundleError.DownloadFailed, download.url, download.error);
+                            failed = true;
+                        }
+                        else if (!Application.isWebPlayer && MD5Hash.GetHash(download.bytes) != bundle.m_SceneMD5)
+                        {
+                            LogAssetBundleError(AssetBundleError.DownloadFailed, download.url, "The download's MD5 is not " + bundle.m_SceneMD5);
                             failed = true;
                         }
                         else if (!Application.isWebPlayer)
