@@ -86,11 +86,7 @@ namespace ResourcesLoaderTests
         public void DownloadBundlesWithABundleMissingOrChangedOnTheServerFinalizesNone(string aFile, string aServed)
         {
             CheckHeroAndForest();
-            File.Delete(m_Server + "/V1/" + aFile);
-            if (aServed != null)
-            {
-                File.WriteAllText(m_Server + "/V1/" + aFile, aServed);
-            }
+            ServeInstead(aFile, aServed);
 
             Run(m_Loader.DownloadBundles(m_Bundles));
 

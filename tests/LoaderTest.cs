@@ -129,6 +129,18 @@ namespace ResourcesLoaderTests
         }
 
         /// <summary>
+        /// Serves aServed instead of the version 1 file aFile, or nothing for null.
+        /// </summary>
+        protected void ServeInstead(string aFile, string aServed)
+        {
+            File.Delete(m_Server + "/V1/" + aFile);
+            if (aServed != null)
+            {
+                File.WriteAllText(m_Server + "/V1/" + aFile, aServed);
+            }
+        }
+
+        /// <summary>
         /// Serves the index of those bundles and gives the settings that point at it.
         /// </summary>
         protected AssetBundleSettings Index(int aVersion, List<string> aRemoved, params BundleInfos[] aBundles)

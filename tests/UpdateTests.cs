@@ -85,11 +85,7 @@ namespace ResourcesLoaderTests
         public void ABundleMissingOrChangedOnTheServerFailsAndStaysUnavailable(string aFile, string aServed)
         {
             AssetBundleSettings settings = HeroAndForest();
-            File.Delete(m_Server + "/V1/" + aFile);
-            if (aServed != null)
-            {
-                File.WriteAllText(m_Server + "/V1/" + aFile, aServed);
-            }
+            ServeInstead(aFile, aServed);
 
             StartAndUpdate(settings);
 
