@@ -273,8 +273,8 @@ namespace BelmeZa
 
             public bool IsAvailable(RData aData, out string aErrorMessage)
             {
-                bool __LookUp = m_ResourcesLoader.m_ResourcesInfos.ContainsKey(aData);
-                if (!__LookUp)
+                bool inBundle = m_ResourcesLoader.m_ResourcesInfos.ContainsKey(aData);
+                if (!inBundle)
                 {
                     aErrorMessage = null;
                     return true;
@@ -419,15 +419,15 @@ namespace BelmeZa
             m_ExistingResourcesLookup = new Dictionary<string, List<RData>>();
             foreach (var pair in m_ResourcesInfos)
             {
-                List<RData> __LookUp;
+                List<RData> lookUp;
 
-                if (!m_ExistingResourcesLookup.TryGetValue(pair.Value, out __LookUp))
+                if (!m_ExistingResourcesLookup.TryGetValue(pair.Value, out lookUp))
                 {
-                    __LookUp = new List<RData>();
-                    m_ExistingResourcesLookup[pair.Value] = __LookUp;
+                    lookUp = new List<RData>();
+                    m_ExistingResourcesLookup[pair.Value] = lookUp;
                 }
 
-                __LookUp.Add(pair.Key);
+                lookUp.Add(pair.Key);
             }
 
             yield return null;
@@ -725,9 +725,9 @@ namespace BelmeZa
         Coroutine StartUpdateAllBundle_Internal(AssetbundleUpdateContent aAssetbundleUpdate)
         {
             int id = Time.realtimeSinceStartup.GetHashCode();
-            var iCoroutineExtWork = this.StartCoroutineAdvanced(UpdateAllBundle_Internal(id, aAssetbundleUpdate));
-            m_PendingRoutines.Enqueue(new PendingRoutine(id, iCoroutineExtWork));
-            return iCoroutineExtWork;
+            var routine = this.StartCoroutineAdvanced(UpdateAllBundle_Internal(id, aAssetbundleUpdate));
+            m_PendingRoutines.Enqueue(new PendingRoutine(id, routine));
+            return routine;
         }
 
         IEnumerator UpdateAllBundle_Internal(int aHash, AssetbundleUpdateContent aAssetbundleUpdate)
@@ -739,8 +739,8 @@ namespace BelmeZa
 
             m_UpdateFailed = false;
 
-            var iCoroutineExtWork = m_PendingRoutines.Dequeue();
-            m_CurentDownloadCoroutine = iCoroutineExtWork.m_Routine;
+            var pendingRoutine = m_PendingRoutines.Dequeue();
+            m_CurentDownloadCoroutine = pendingRoutine.m_Routine;
 
             if (OnBundleUpdateBegin != null)
                 OnBundleUpdateBegin();
@@ -1028,11 +1028,11 @@ namespace BelmeZa
 
         private void UpdateResourcesInfos(string aBundleKey, BundleInfos aBundleInfo)
         {
-            List<RData> __LookUp;
+            List<RData> lookUp;
 
-            if (m_ExistingResourcesLookup == null || !m_ExistingResourcesLookup.TryGetValue(aBundleKey, out __LookUp))
+            if (m_ExistingResourcesLookup == null || !m_ExistingResourcesLookup.TryGetValue(aBundleKey, out lookUp))
             {
-                __LookUp = new List<RData>();
+                lookUp = new List<RData>();
             }
 
             List<string> notfoundtypes = null;
@@ -1053,8 +1053,8 @@ namespace BelmeZa
                     }
                     else
                     {
-                        RDataAddResult __AddResult = RDataDictionary.AddValue(data.m_RData.GUID, new RDataValue(data.m_RData));
-                        if (__AddResult == RDataAddResult.kError)
+                        RDataAddResult addResult = RDataDictionary.AddValue(data.m_RData.GUID, new RDataValue(data.m_RData));
+                        if (addResult == RDataAddResult.kError)
                         {
                             LogAssetBundleError(AssetBundleError.AddingError, m_CurrentSettings.m_AssetsBundleRoot + "/" + m_CurrentSettings.m_AssetsBundleName,
                                 string.Format("An error occured while adding value {0} to the RDataDictionary.", data.m_RData));
@@ -1066,8 +1066,8 @@ namespace BelmeZa
                     m_ResourcesInfos[data.m_RData] = aBundleKey;
                 }
 
-                if (__LookUp.Contains(data.m_RData))
-                    __LookUp.Remove(data.m_RData);
+                if (lookUp.Contains(data.m_RData))
+                    lookUp.Remove(data.m_RData);
             }
 
             if (notfoundtypes != null)
@@ -1075,7 +1075,7 @@ namespace BelmeZa
                 m_Logger.LogFormat(LogType.Log, "Some types wasn't found but was ignored from AssetBundle loading:\n{0}", string.Join("\n", notfoundtypes.ToArray()));
             }
 
-            foreach (RData resource in __LookUp)
+            foreach (RData resource in lookUp)
             {
                 m_ResourcesInfos.Remove(resource);
             }
@@ -1109,8 +1109,8 @@ namespace BelmeZa
             {
                 for (int i = 0; i < m_CurrentSettings.m_IncludedAssetbundles.Count; i++)
                 {
-                    Regex exclude = m_CurrentSettings.GetRegexByIndex(i);
-                    if (exclude != null && exclude.IsMatch(aBundleKey))
+                    Regex include = m_CurrentSettings.GetRegexByIndex(i);
+                    if (include != null && include.IsMatch(aBundleKey))
                         return true;
                 }
                 return false;
@@ -1193,7 +1193,7 @@ namespace BelmeZa
         /// <returns>Returns if the operation went successful</returns>
         protected virtual bool SaveWwwOnDisk(byte[] aDownload, string aUrl, string aTemporaryPath)
         {
-            bool __Success = true;
+            bool success = true;
             try
             {
                 m_FileWriter.WriteOnDisk(aTemporaryPath, aDownload);
@@ -1201,10 +1201,10 @@ namespace BelmeZa
             catch (Exception ex)
             {
                 LogAssetBundleError(AssetBundleError.WritingAssetBundleFailed, aUrl, ex.Message);
-                __Success = false;
+                success = false;
             }
 
-            return __Success;
+            return success;
         }
 
         private bool SaveBundleOnDisk(WWW aDownload, string aTemporaryPath)
@@ -1490,8 +1490,8 @@ namespace BelmeZa
         /// <returns>The list of bundles corrupted</returns>
         public Coroutine<List<BundleInfos>> CheckFileIntegrity()
         {
-            List<BundleInfos> __ReturnList = new List<BundleInfos>();
-            return this.StartCoroutine<List<BundleInfos>>(CheckFileIntegrity_Internal(__ReturnList));
+            List<BundleInfos> corruptedBundles = new List<BundleInfos>();
+            return this.StartCoroutine<List<BundleInfos>>(CheckFileIntegrity_Internal(corruptedBundles));
         }
 
         IEnumerator CheckFileIntegrity_Internal(ICollection<BundleInfos> aList)
@@ -1515,8 +1515,8 @@ namespace BelmeZa
                             {
                                 if (m_BundlesInfo.ContainsKey(key) && m_BundlesInfo[key].m_Version == bundleInfo.m_Version && !string.IsNullOrEmpty(bundleInfo.m_MD5))
                                 {
-                                    string __Path = m_DirectoryOutput + "/" + bundleInfo.m_Path.Replace("/", "_");
-                                    if (!MD5Hash.CompareHashToFile(bundleInfo.m_MD5, __Path))
+                                    string bundlePath = m_DirectoryOutput + "/" + bundleInfo.m_Path.Replace("/", "_");
+                                    if (!MD5Hash.CompareHashToFile(bundleInfo.m_MD5, bundlePath))
                                     {
                                         aList.Add(bundleInfo);
                                     }
@@ -1526,8 +1526,8 @@ namespace BelmeZa
                             // SceneManagement
                             if (bundleInfo.m_LinkedToStreamedScene && !Application.isWebPlayer)
                             {
-                                string __StreamPath = m_DirectoryOutput + "/" + bundleInfo.m_Path.Replace("/", "_").Replace(".assetbundle", ".unity3d");
-                                if (!MD5Hash.CompareHashToFile(bundleInfo.m_SceneMD5, __StreamPath))
+                                string scenePath = m_DirectoryOutput + "/" + bundleInfo.m_Path.Replace("/", "_").Replace(".assetbundle", ".unity3d");
+                                if (!MD5Hash.CompareHashToFile(bundleInfo.m_SceneMD5, scenePath))
                                 {
                                     aList.Add(bundleInfo);
                                 }
@@ -1647,8 +1647,8 @@ namespace BelmeZa
                             using (var file = AllalorTools.IO.File.OpenRead(disposition))
                             using (var reader = new BinaryReader(file))
                             {
-                                string __Hash = MD5Hash.GetHash(reader.ReadBytes((int)file.Length));
-                                if (__Hash == bundle.m_MD5)
+                                string hash = MD5Hash.GetHash(reader.ReadBytes((int)file.Length));
+                                if (hash == bundle.m_MD5)
                                 {
                                     download = new WWW("file:///" + disposition);
                                 }
