@@ -98,7 +98,7 @@ namespace ResourcesLoaderTests
         public void AnUpdateQueuedAfterAFailedDownloadLeavesTheFailure()
         {
             AssetBundleSettings settings = HeroAndForest();
-            File.Delete(m_Server + "/V1/levels/forest-1.unity3d");
+            ServeInstead("levels/forest-1.unity3d", null);
             Start().LoadConfig();
             Check(settings);
 
